@@ -171,7 +171,7 @@ public sealed class MainForm : Form
         try
         {
             api?.Dispose();
-            api = new ErpClient(settings.ServerOrigin, null, allowInsecure: false);
+            api = new ErpClient(settings.ServerOrigin, null, allowTestLoopback: false);
             projects.Items.Clear(); batches.Items.Clear();
             var op = await api.Login(account, secret, life.Token);
             // The secret is cleared as soon as the login call returns. The finally block clears
@@ -383,7 +383,7 @@ public sealed class MainForm : Form
     private async System.Threading.Tasks.Task CaptureLocal()
     {
         if (api?.User is null || projects.SelectedItem is not Merchant project || batches.SelectedItem is not Batch batch || connection is null) return;
-        using (Camera()) { }
+        using (settings.Camera()) { }
         if (settings.Protocol == "diagnostic") throw new InvalidOperationException("诊断模式不能称重，请按现场仪表设置选择 tF=0 或 tF=5");
         if (scope.SelectedIndex == 1 && boxes.SelectedItem is null) throw new InvalidOperationException("请选择对应箱号");
         var reading = scale.Ready(Environment.TickCount64) ?? throw new InvalidOperationException("请等待实时重量稳定后再点拍照");
@@ -495,10 +495,11 @@ public sealed class MainForm : Form
             {
                 try
                 {
-                    var receipt = await client.Upload(entry);
-                    outbox.Status(entry, new QueueStatus($"已保存 · #{receipt.ProStatId}", false, entry.Status.Attempts, DateTimeOffset.MaxValue));
+                    var receipt = await client.Upload(entry, outbox.Photo(entry));
+                    outbox.Status(entry, new QueueStatus($"已保存 · #{receipt.AttachmentId}", false, entry.Status.Attempts, DateTimeOffset.MaxValue));
+                    outbox.Acknowledge(entry, receipt);
                 }
-                catch (UploadRejected rejected)
+                catch (ApiException rejected)
                 {
                     // A rejection by the ERP locks the record until the user retries. Its next
                     // attempt is set to never, so automatic passes skip it.

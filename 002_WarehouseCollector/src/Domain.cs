@@ -32,3 +32,11 @@ public sealed record ScaleTelemetry(
     string Raw,
     DateTimeOffset ObservedAt,
     bool Ready);
+
+/// <summary>
+/// A merchant project from the ERP; the project list shows it by its name.
+/// </summary>
+public sealed record Merchant(string Id, string Name)
+{
+    public override string ToString() => Name;
+}

@@ -25,7 +25,7 @@ public sealed class ErpClient : IDisposable
     {
         using var owned = request;
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-        await using var stream = await response.Content.ReadAsStreamAsync(ct); using var ms = new MemoryStream(); var buffer = new byte[8192];
+        using var stream = await response.Content.ReadAsStreamAsync(ct); using var ms = new MemoryStream(); var buffer = new byte[8192];
         // The response body is copied in 8 KiB reads and rejected once it would pass 4 MiB (4 ×
         // 1024 × 1024 = 4,194,304 bytes), so a long or endless reply cannot fill memory; the check
         // runs before each write, so the buffer never exceeds the limit.
@@ -102,4 +102,13 @@ public sealed class ErpClient : IDisposable
         return (await Send(request, ct)).GetProperty("row").Deserialize<Batch>(Wire.Json) ?? throw new InvalidDataException("任务回执无效");
     }
     public void Dispose() => client.Dispose();
+}
+
+/// <summary>
+/// An error reply of the ERP: its message, HTTP status and error code.
+/// </summary>
+public sealed class ApiException(string message, int status, string code) : Exception(message)
+{
+    public int Status { get; } = status;
+    public string Code { get; } = code;
 }

@@ -114,3 +114,14 @@ public sealed class Outbox
 
     public int SentCount => Directory.EnumerateDirectories(Path.Combine(root, "sent")).Count();
 }
+
+public sealed record CaptureEnvelope(string ServerOrigin, string ProjectName, string BatchLabel, string PhotoSha256, CaptureMetadata Metadata);
+
+public sealed record QueueStatus(string Message, bool Blocked, int Attempts, DateTimeOffset NextAttemptAt);
+
+public sealed record QueueEntry(string Directory, CaptureEnvelope Envelope, QueueStatus Status);
+
+/// <summary>
+/// Current is true when the batch's gross weight now comes from this capture.
+/// </summary>
+public sealed record UploadReceipt(string CaptureId, string? AttachmentId, bool Current, int Revision);

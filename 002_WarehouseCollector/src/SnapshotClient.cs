@@ -63,7 +63,7 @@ public sealed class SnapshotClient : ICameraSnapshotClient
         if (!response.IsSuccessStatusCode)
         {
             string subStatus = "";
-            await using (var errorStream = await response.Content.ReadAsStreamAsync(ct))
+            using (var errorStream = await response.Content.ReadAsStreamAsync(ct))
             {
                 // One byte over the 8192 limit shows an oversized error body; such a body is not
                 // parsed and subStatus stays empty.
@@ -107,7 +107,7 @@ public sealed class SnapshotClient : ICameraSnapshotClient
         {
             throw new InvalidDataException("摄像头未返回 JPEG 图片，请核对抓拍接口");
         }
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var memory = new MemoryStream();
         var buffer = new byte[8192]; int chunk;
         while ((chunk = await stream.ReadAsync(buffer, ct)) > 0)
@@ -128,3 +128,8 @@ public sealed class SnapshotClient : ICameraSnapshotClient
 
     public void Dispose() => client.Dispose();
 }
+
+/// <summary>
+/// The camera answered that it has no HTTP snapshot endpoint.
+/// </summary>
+public sealed class SnapshotUnsupportedException() : IOException("摄像头不支持 HTTP 图片接口，请改用 RTSP 抓拍");
