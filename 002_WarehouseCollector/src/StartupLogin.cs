@@ -21,7 +21,7 @@ public sealed class StartupLogin : IDisposable
     /// <summary>
     /// Reads the one JSON object {"username", "password", optional "origin"} that the parent
     /// writes to standard input, up to its end. A stream that stays open and silent is given up
-    /// when ct fires, since a blocking read does not watch the token.
+    /// when ct fires, since a blocking read, run off the caller's thread, does not watch the token.
     /// </summary>
     public static async Task<StartupLogin> Read(Stream stream, string serverOrigin, CancellationToken ct)
     {
@@ -31,7 +31,7 @@ public sealed class StartupLogin : IDisposable
         {
             for (int read; ;)
             {
-                var reading = stream.ReadAsync(chunk, 0, chunk.Length, ct);
+                var reading = Task.Run(() => stream.Read(chunk, 0, chunk.Length));
                 await Task.WhenAny(reading, Task.Delay(Timeout.Infinite, ct));
                 if (ct.IsCancellationRequested) throw new OperationCanceledException("未能及时读取启动登录信息", ct);
                 if ((read = await reading) == 0) break;
