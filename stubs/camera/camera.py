@@ -5,19 +5,24 @@ HTTP: GET <snapshot path> answers with a current JPEG frame of a moving test pic
 on it, behind HTTP Digest authentication (401 with a Digest challenge otherwise). With
 --snapshot-unsupported it answers as a camera that lacks the endpoint: 403 with an ISAPI XML body
 whose subStatusCode is notSupport.
+With --tls CERT KEY it serves HTTPS and asks for Basic authentication instead: Mono 6.8's
+HttpClientHandler cannot answer a Digest challenge (its digest code fails with "Invalid IL code"),
+and the program offers Basic credentials over HTTPS.
 RTSP: a live MJPEG stream at rtsp://127.0.0.1:<rtsp-port><rtsp-path>, with Digest authentication
 and the same account, served by GStreamer's RTSP server.
 
 Runs under Debian's /usr/bin/python3 (python3-gi, gir1.2-gst-rtsp-server-1.0, gstreamer1.0-plugins-
 base and -good):
     /usr/bin/python3 stubs/camera/camera.py --user admin --password cam123 [--http-port 8080]
-        [--rtsp-port 8554] [--snapshot-unsupported]
+        [--rtsp-port 8554] [--snapshot-unsupported] [--tls stubs/erp/.cert/localhost.pem stubs/erp/.cert/localhost.key]
 """
 import argparse
+import base64
 import hashlib
 import http.server
 import os
 import re
+import ssl
 import threading
 
 import gi
@@ -58,6 +63,8 @@ def handler(options, snapshots):
     class Camera(http.server.BaseHTTPRequestHandler):
         def authorized(self):
             header = self.headers.get("Authorization", "")
+            if options.tls:
+                return header == "Basic " + base64.b64encode(f"{options.user}:{options.password}".encode()).decode()
             if not header.startswith("Digest "):
                 return False
             fields = dict((k, v1 or v2) for k, v1, v2 in re.findall(r'(\w+)=(?:"([^"]*)"|([^\s,]*))', header[7:]))
@@ -84,7 +91,7 @@ def handler(options, snapshots):
             if not self.authorized():
                 nonce = os.urandom(16).hex()
                 nonces.add(nonce)
-                challenge = f'Digest realm="{REALM}", qop="auth", nonce="{nonce}", opaque="{os.urandom(8).hex()}", algorithm=MD5'
+                challenge = f'Basic realm="{REALM}"' if options.tls else f'Digest realm="{REALM}", qop="auth", nonce="{nonce}", opaque="{os.urandom(8).hex()}", algorithm=MD5'
                 return self.answer(401, b"Unauthorized", "text/plain", [("WWW-Authenticate", challenge)])
             if self.path.split("?")[0] != options.snapshot_path:
                 return self.answer(404, b"Not Found", "text/plain")
@@ -129,12 +136,17 @@ def main():
     parser.add_argument("--snapshot-path", default="/ISAPI/Streaming/channels/1/picture")
     parser.add_argument("--rtsp-path", default="/Streaming/Channels/101")
     parser.add_argument("--snapshot-unsupported", action="store_true")
+    parser.add_argument("--tls", nargs=2, metavar=("CERT", "KEY"))
     options = parser.parse_args()
     Gst.init(None)
     keep = rtsp_server(options)
     web = http.server.ThreadingHTTPServer(("127.0.0.1", options.http_port), handler(options, Snapshots()))
+    if options.tls:
+        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        context.load_cert_chain(*options.tls)
+        web.socket = context.wrap_socket(web.socket, server_side=True)
     threading.Thread(target=web.serve_forever, daemon=True).start()
-    print(f"camera stand-in: http://127.0.0.1:{options.http_port}{options.snapshot_path}"
+    print(f"camera stand-in: {'https' if options.tls else 'http'}://127.0.0.1:{options.http_port}{options.snapshot_path}"
           f"{' (notSupport)' if options.snapshot_unsupported else ''}, rtsp://127.0.0.1:{options.rtsp_port}{options.rtsp_path}", flush=True)
     GLib.MainLoop().run()
     del keep
