@@ -1,6 +1,6 @@
 // Stands in for the ERP, which can't be had here: the API that ErpClient calls, over HTTPS, with its
 // state in memory from seed.json, and the few plain JSON calls of an ERP web user.
-// Start: dotnet run --project stubs/erp -- <port> <certificate.pem> <key.pem>   (stubs/erp/start.sh)
+// Start: stubs/erp/start.sh [port], which makes the certificate and runs it with <port> <certificate.pem> <key.pem>.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;

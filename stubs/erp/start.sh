@@ -13,4 +13,5 @@ if [ ! -f "$cert/localhost.pem" ]; then
   cp "$cert/localhost.pem" /usr/local/share/ca-certificates/warehouse-erp-standin.crt
   update-ca-certificates >/dev/null
 fi
-exec dotnet run --project "$here/Erp.csproj" -- "$port" "$cert/localhost.pem" "$cert/localhost.key"
+dotnet build "$here/Erp.csproj" -nologo -v q >/dev/null
+exec dotnet "$here/bin/Debug/net10.0/ErpStandIn.dll" "$port" "$cert/localhost.pem" "$cert/localhost.key"
