@@ -35,7 +35,7 @@ public sealed class CameraClient(string mode, SnapshotClient snapshot, LiveRtspS
 /// </summary>
 public sealed class LiveRtspSnapshotClient : ICameraSnapshotClient
 {
-    readonly string url;
+    readonly string url, shownUrl;
     readonly object gate = new();
     Process? process;
     TaskCompletionSource<byte[]> next = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -49,7 +49,8 @@ public sealed class LiveRtspSnapshotClient : ICameraSnapshotClient
         {
             throw new ArgumentException("RTSP 端口或视频路径无效");
         }
-        url = $"rtsp://{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password)}@{host}:{rtspPort}{rtspPath}";
+        shownUrl = $"rtsp://{host}:{rtspPort}{rtspPath}";
+        url = shownUrl.Insert(7, $"{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password)}@");
     }
 
     /// <summary>
@@ -91,7 +92,8 @@ public sealed class LiveRtspSnapshotClient : ICameraSnapshotClient
         Process started;
         try { started = Process.Start(info) ?? throw new IOException("ffmpeg 未启动"); }
         catch (Exception ex) { throw new IOException("无法启动 rtsp-runtime/ffmpeg.exe，请完整保留 rtsp-runtime 文件夹：" + ex.Message, ex); }
-        started.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lastError = e.Data.Trim(); };
+        // ffmpeg names the address with the account in its errors; the error shown leaves it out.
+        started.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lastError = e.Data.Trim().Replace(url, shownUrl); };
         started.BeginErrorReadLine();
         process = started;
         _ = Task.Run(() => ReadFrames(started));
