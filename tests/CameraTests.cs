@@ -32,16 +32,40 @@ public class CameraTests
         Assert.Contains("不完整", (await Fails(Body(HttpStatusCode.OK, jpeg.Take(jpeg.Length - 10).ToArray(), "image/jpeg"))).Message);
     }
 
+    /// <summary>
+    /// An rtsp-runtime/ffmpeg.exe beside the tests that writes noise and then JPEG frames, as ffmpeg
+    /// does for a stream, or refuses the camera at port 1 with the address in its error.
+    /// </summary>
+    static byte[] FakeFfmpeg()
+    {
+        var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rtsp-runtime");
+        Directory.CreateDirectory(folder);
+        var jpeg = Samples.Jpeg();
+        File.WriteAllBytes(Path.Combine(folder, "frame.jpg"), jpeg);
+        File.WriteAllText(Path.Combine(folder, "ffmpeg.exe"), "#!/bin/sh\ncase \"$*\" in *127.0.0.1:1/*) echo \"rtsp://admin:pw@127.0.0.1:1/x: Connection refused\" >&2; exit 1;; esac\nprintf 'noise'\nwhile :; do cat \"$(dirname \"$0\")/frame.jpg\"; sleep 0.1; done\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "ffmpeg.exe"))!.WaitForExit();
+        return jpeg;
+    }
+
     [Fact]
     public async Task AutoModeTurnsToRtspOnceTheCameraLacksTheSnapshotEndpoint()
     {
+        var jpeg = FakeFfmpeg();
         var handler = new Handler((_, _) => Body(HttpStatusCode.Forbidden, Encoding.UTF8.GetBytes(NotSupport), "application/xml"));
-        using var camera = new CameraClient("auto", Snapshot(null!, handler), new LiveRtspSnapshotClient("http://127.0.0.1:1", "admin", "pw", 8554, "/Streaming/Channels/101"));
-        // No rtsp-runtime folder beside the tests: the RTSP side says that ffmpeg is missing.
-        Assert.Contains("ffmpeg", (await Assert.ThrowsAsync<IOException>(() => camera.Capture())).Message);
-        Assert.Contains("ffmpeg", (await Assert.ThrowsAsync<IOException>(() => camera.Warm())).Message);
-        await Assert.ThrowsAsync<IOException>(() => camera.Capture());
+        using var camera = new CameraClient("auto", Snapshot(null!, handler), new LiveRtspSnapshotClient("http://127.0.0.1:2", "admin", "pw", 8554, "/Streaming/Channels/101"));
+        Assert.Equal(jpeg, await camera.Capture());
+        await camera.Warm();
+        Assert.Equal(jpeg, await camera.Capture());
         Assert.Single(handler.Requests);
+    }
+
+    [Fact]
+    public async Task RtspSaysWhyFfmpegEndedWithoutTheAccount()
+    {
+        FakeFfmpeg();
+        using var rtsp = new LiveRtspSnapshotClient("http://127.0.0.1:1", "admin", "pw", 1, "/x");
+        var error = await Assert.ThrowsAsync<IOException>(() => rtsp.Capture());
+        Assert.Contains("rtsp://127.0.0.1:1/x: Connection refused", error.Message);
     }
 
     [Fact]
