@@ -1,4 +1,6 @@
+using System.IO.Ports;
 using System.Text;
+using System.Windows.Forms;
 
 namespace WarehouseCollector.Tests;
 
@@ -66,5 +68,15 @@ public class ScaleTests
         window.Observe(X80.Parse("ST,NT,101kg", "x80-tf5", At), 1300);
         Assert.False(window.Telemetry(1300)!.Ready);
         Assert.Null(window.Telemetry(3000));
+    }
+
+    [Fact]
+    public void SettingsDialogShowsTheStoredParityAndStopBits()
+    {
+        using var form = new SettingsForm(new Settings { Parity = Parity.Even, StopBits = StopBits.Two });
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+        var combos = All(form).OfType<ComboBox>().ToList();
+        Assert.Contains(combos, c => Equals(c.SelectedItem, Parity.Even));
+        Assert.Contains(combos, c => Equals(c.SelectedItem, StopBits.Two));
     }
 }

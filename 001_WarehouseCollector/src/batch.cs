@@ -182,7 +182,7 @@ public sealed class SettingsForm:Form
         var rows=new TableLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new Padding(18),ColumnCount=2};rows.ColumnStyles.Add(new(SizeType.Absolute,165));rows.ColumnStyles.Add(new(SizeType.Percent,100));Controls.Add(rows);
         server.Text=settings.ServerOrigin;station.Text=settings.StationName;camera.Text=settings.CameraAddress;user.Text=settings.CameraUser;password.Text=settings.CameraPassword;snapshot.Text=settings.SnapshotPath;address.Text=settings.Address;
         ports.Items.AddRange(SerialPort.GetPortNames().Order().Cast<object>().ToArray());ports.Text=settings.Port;baud.Items.AddRange(new object[]{1200,2400,4800,9600,19200,38400,57600,115200});baud.SelectedItem=settings.Baud;bits.Items.AddRange(new object[]{7,8});bits.SelectedItem=settings.DataBits;
-        parity.DataSource=new[]{Parity.None,Parity.Even,Parity.Odd};parity.SelectedItem=settings.Parity;stops.DataSource=new[]{StopBits.One,StopBits.Two};stops.SelectedItem=settings.StopBits;
+        parity.Items.AddRange(new object[]{Parity.None,Parity.Even,Parity.Odd});parity.SelectedItem=settings.Parity;stops.Items.AddRange(new object[]{StopBits.One,StopBits.Two});stops.SelectedItem=settings.StopBits;
         protocol.Items.AddRange(new object[]{"x80-tf0","x80-tf5","diagnostic"});protocol.SelectedItem=settings.Protocol;poll.Checked=settings.PollGross;
         // Any stored mode other than rtsp or http shows as automatic, index 0.
         cameraMode.Items.AddRange(new object[]{"自动（HTTP 不支持时转 RTSP）","RTSP（海康 HK-H3S4M-P）","HTTP 图片接口"});cameraMode.SelectedIndex=settings.CameraMode is "rtsp"?1:settings.CameraMode is "http"?2:0;
