@@ -14,8 +14,8 @@ for p in mono-complete ca-certificates-mono fonts-wqy-zenhei xvfb socat ffmpeg g
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"; fi
-exe=$root/bin/Debug/net48/WarehouseCollector.exe
-dotnet build "$root/WarehouseCollector.csproj" -nologo -v q >/dev/null
+exe=$root/WarehouseCollector/bin/Debug/net48/WarehouseCollector.exe
+dotnet build "$root/WarehouseCollector" -nologo -v q >/dev/null
 mkdir -p "$(dirname "$exe")/rtsp-runtime" "$run"
 ln -sf /usr/bin/ffmpeg "$(dirname "$exe")/rtsp-runtime/ffmpeg.exe"
 gcc -shared -fPIC -O2 -o "$run/modemlines.so" "$root/stubs/scale/modemlines.c" -ldl
