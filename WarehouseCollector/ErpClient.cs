@@ -1,9 +1,7 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace WarehouseCollector;
 
@@ -15,8 +13,7 @@ public sealed class ErpClient : IDisposable
         var uri = AddressPolicy.Erp(origin, allowTestLoopback); Origin = uri.GetLeftPart(UriPartial.Authority);
         // Redirects are turned off, so a redirect reply comes back as a non-success status and
         // raises ApiException.
-        HttpMessageHandler h = handler ?? new HttpClientHandler { CookieContainer = new(), AllowAutoRedirect = false };
-        client = new HttpClient(h) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(60) };
+        client = new HttpClient(handler ?? new HttpClientHandler { CookieContainer = new(), AllowAutoRedirect = false }) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(60) };
         // Every request carries this header and user agent.
         client.DefaultRequestHeaders.Add("X-Warehouse-CSRF", "1"); client.DefaultRequestHeaders.UserAgent.ParseAdd("WarehouseCollector/1.4.0");
     }

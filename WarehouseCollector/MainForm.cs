@@ -1,6 +1,3 @@
-using System.Text.Json;
-using WarehouseCollector;
-
 namespace WarehouseCollector;
 
 public sealed class MainForm : Form
@@ -157,9 +154,9 @@ public sealed class MainForm : Form
         previous.Enabled = !loginLocked && page > 1; next.Enabled = !loginLocked && page < pages;
     }
 
-    private System.Threading.Tasks.Task Login() => LoginViaApi(username.Text.Trim(), password.Text, settings.ServerOrigin);
+    private Task Login() => LoginViaApi(username.Text.Trim(), password.Text, settings.ServerOrigin);
 
-    private async System.Threading.Tasks.Task LoginViaApi(string account, string secret, string expectedOrigin)
+    private async Task LoginViaApi(string account, string secret, string expectedOrigin)
     {
         // A startup login may only target the ERP currently configured. Both sides go through the
         // same normalisation, so differing spellings of one origin still match.
@@ -191,7 +188,7 @@ public sealed class MainForm : Form
         }
     }
 
-    private System.Threading.Tasks.Task Configure()
+    private Task Configure()
     {
         using var form = new SettingsForm(settings);
         if (form.ShowDialog(this) == DialogResult.OK)
@@ -210,16 +207,16 @@ public sealed class MainForm : Form
             Notify("设备配置已保存，连接地磅并测试抓拍后即可称重。", false);
             nextHeartbeat = 0;
         }
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
-    private System.Threading.Tasks.Task Connect()
+    private Task Connect()
     {
         if (connection is not null)
         {
             serialSession++;
             connection.Dispose(); connection = null; scale.Reset(); connect.Text = "连接地磅"; scaleStatus.Text = "地磅已断开"; nextHeartbeat = 0;
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
         if (settings.Port.Length == 0) throw new InvalidOperationException("先打开设备设置，选择地磅 COM 端口和实际串口参数");
 
@@ -243,7 +240,7 @@ public sealed class MainForm : Form
             connection?.Dispose(); connection = null; scale.Reset(); StopArm(); connect.Text = "连接地磅"; Notify(error, true); nextHeartbeat = 0;
         }));
         connect.Text = "断开地磅"; Notify("串口已打开，等待仪表数据。仅 ST / GS 的稳定毛重允许采集。", false); nextHeartbeat = 0;
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
     private void Post(Action action)
@@ -255,7 +252,7 @@ public sealed class MainForm : Form
 
     private CameraClient Camera() => videoCamera ??= settings.Camera();
 
-    private async System.Threading.Tasks.Task WarmCamera()
+    private async Task WarmCamera()
     {
         warmingCamera = true;
         try { await Camera().Warm(life.Token); }
@@ -272,7 +269,7 @@ public sealed class MainForm : Form
         using var s = new MemoryStream(bytes); using var img = Image.FromStream(s); var previous = preview.Image; preview.Image = new Bitmap(img); previous?.Dispose();
     }
 
-    private async System.Threading.Tasks.Task TestCamera()
+    private async Task TestCamera()
     {
         capturing = true; EnableControls();
         try
@@ -285,7 +282,7 @@ public sealed class MainForm : Form
         finally { capturing = false; }
     }
 
-    private async System.Threading.Tasks.Task RemoteCameraTest(ErpClient client, Merchant project, CameraTestJob job, bool alreadyClaimed = false)
+    private async Task RemoteCameraTest(ErpClient client, Merchant project, CameraTestJob job, bool alreadyClaimed = false)
     {
         capturing = true;
         EnableControls();
@@ -310,7 +307,7 @@ public sealed class MainForm : Form
             for (var attempt = 0; ; attempt++)
             {
                 try { await client.UploadCameraTest(project.Id, job.Id, settings.StationId, capturedAt, jpeg, deadline.Token); break; }
-                catch (HttpRequestException) when (attempt < 2 && !deadline.IsCancellationRequested) { await System.Threading.Tasks.Task.Delay(500, deadline.Token); }
+                catch (HttpRequestException) when (attempt < 2 && !deadline.IsCancellationRequested) { await Task.Delay(500, deadline.Token); }
             }
             Notify($"测试照片已同步到 ERP，摄像头取图 {captureMs:0} 毫秒；未关联进仓单，也未保存重量。", false);
         }
@@ -341,7 +338,7 @@ public sealed class MainForm : Form
         EnableControls();
     }
 
-    private async System.Threading.Tasks.Task LoadBatches()
+    private async Task LoadBatches()
     {
         if (api?.User is null || projects.SelectedItem is not Merchant project) return;
         var version = ++lookupVersion;
@@ -361,7 +358,7 @@ public sealed class MainForm : Form
         finally { if (version == lookupVersion) lookingUp = false; }
     }
 
-    private async System.Threading.Tasks.Task Resolve()
+    private async Task Resolve()
     {
         if (api?.User is null || projects.SelectedItem is not Merchant project) return;
         StopArm();
@@ -380,7 +377,7 @@ public sealed class MainForm : Form
         finally { if (version == lookupVersion) lookingUp = false; }
     }
 
-    private async System.Threading.Tasks.Task CaptureLocal()
+    private async Task CaptureLocal()
     {
         if (api?.User is null || projects.SelectedItem is not Merchant project || batches.SelectedItem is not Batch batch || connection is null) return;
         using (settings.Camera()) { }
@@ -437,7 +434,7 @@ public sealed class MainForm : Form
         EnableControls();
     }
 
-    private async System.Threading.Tasks.Task CaptureOnce(ScaleReading reading)
+    private async Task CaptureOnce(ScaleReading reading)
     {
         var target = active ?? throw new InvalidOperationException("没有选定进仓单");
         var client = api ?? throw new InvalidOperationException("请先登录");
@@ -481,7 +478,7 @@ public sealed class MainForm : Form
         finally { capturing = false; active = null; scale.Reset(); nextHeartbeat = 0; }
     }
 
-    private async System.Threading.Tasks.Task UploadPending()
+    private async Task UploadPending()
     {
         if (api?.User is null || uploading) return;
         uploading = true; EnableControls();
@@ -534,7 +531,7 @@ public sealed class MainForm : Form
         finally { queue.EndUpdate(); }
     }
 
-    private async System.Threading.Tasks.Task PollRemote()
+    private async Task PollRemote()
     {
         if (api?.User is null || projects.SelectedItem is not Merchant project) return;
         polling = true; var client = api; EnableControls();

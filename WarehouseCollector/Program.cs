@@ -1,7 +1,5 @@
-using System.Drawing;
 using System.IO.Ports;
 using System.Text.Json;
-using System.Windows.Forms;
 
 namespace WarehouseCollector;
 
