@@ -13,7 +13,7 @@ public sealed class MainForm : Form
     private readonly StableWindow scale = new();
     private readonly System.Windows.Forms.Timer tick = new() { Interval = 100 };
     private ErpClient? api;
-    private CameraClient? videoCamera;
+    private CameraClient? camera;
     private bool warmingCamera;
     private long nextCameraWarm;
     private ScaleConnection? connection;
@@ -72,7 +72,7 @@ public sealed class MainForm : Form
 
         queue.Columns.Add("采集时间", 150); queue.Columns.Add("商家 / 进仓单", 230); queue.Columns.Add("对象 / kg", 150); queue.Columns.Add("上传状态", 560);
         container.Controls.Add(queue, 0, 3);
-        var bottom = Button("打开本机记录"); bottom.Click += (_, _) => OpenUrl(outbox.Root); container.Controls.Add(Row(queueSummary, retry, bottom), 0, 4);
+        var openRecords = Button("打开本机记录"); openRecords.Click += (_, _) => OpenUrl(outbox.Root); container.Controls.Add(Row(queueSummary, retry, openRecords), 0, 4);
         login.Click += (_, _) => Run(Login);
         configure.Click += (_, _) => Run(Configure);
         connect.Click += (_, _) => Run(Connect);
@@ -95,7 +95,7 @@ public sealed class MainForm : Form
         // Closing is refused while a capture or upload is in flight, so a half-written record or
         // an unacknowledged upload is not cut off. Otherwise cancel the shared token before
         // disposing the devices and client that in-flight work may use.
-        FormClosing += (_, e) => { if (capturing || uploading) { e.Cancel = true; Notify("正在保存或上传，请等待本次结束后关闭程序。", false); return; } tick.Stop(); life.Cancel(); connection?.Dispose(); videoCamera?.Dispose(); api?.Dispose(); preview.Image?.Dispose(); };
+        FormClosing += (_, e) => { if (capturing || uploading) { e.Cancel = true; Notify("正在保存或上传，请等待本次结束后关闭程序。", false); return; } tick.Stop(); life.Cancel(); connection?.Dispose(); camera?.Dispose(); api?.Dispose(); preview.Image?.Dispose(); };
         RefreshQueue(); EnableControls(); Shown += (_, _) =>
         {
             var work = Screen.FromControl(this).WorkingArea;
@@ -198,7 +198,7 @@ public sealed class MainForm : Form
             // Compare origins before settings are replaced. Only an ERP change drops the login,
             // while scale and camera are always reset.
             bool erpChanged = settings.ServerOrigin != form.Value.ServerOrigin;
-            videoCamera?.Dispose(); videoCamera = null; settings = form.Value; nextCameraWarm = 0;
+            camera?.Dispose(); camera = null; settings = form.Value; nextCameraWarm = 0;
             if (erpChanged)
             {
                 api?.Dispose(); api = null; projects.Items.Clear(); batches.Items.Clear();
@@ -250,7 +250,7 @@ public sealed class MainForm : Form
         catch (InvalidOperationException) { }
     }
 
-    private CameraClient Camera() => videoCamera ??= settings.Camera();
+    private CameraClient Camera() => camera ??= settings.Camera();
 
     private async Task WarmCamera()
     {

@@ -63,11 +63,11 @@ static class Program
                 if(args.Length!=1||args[0]!="--login-stdin")throw new InvalidOperationException("启动参数无效");
                 // Reading the login from standard input is bounded to 10 seconds so a parent that
                 // never writes cannot hang startup.
-                using var c=new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var stdin=Console.OpenStandardInput();
                 // Settings are loaded here only to get the server origin that the login is read
                 // against.
-                login=StartupLogin.Read(stdin,LocalSettings.Load().ServerOrigin,c.Token).GetAwaiter().GetResult();
+                login=StartupLogin.Read(stdin,LocalSettings.Load().ServerOrigin,timeout.Token).GetAwaiter().GetResult();
             }
             // The login is disposed when the main form closes, and a null login is allowed by
             // using.
